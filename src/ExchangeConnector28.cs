@@ -51,7 +51,7 @@ namespace ExchangeConnector28
                 {
                     _es.Credentials = new WebCredentials(epusername, eppassword);
                 }
-                _es.AutodiscoverUrl(epusername, RedirectionUrlValidationCallback);
+                _es.AutodiscoverUrl(epusername, redirectionUrl => RedirectionUrlValidationCallback(redirectionUrl, epusername));
                 return _es.Url.ToString();
             }
             catch (Exception ex)
@@ -101,7 +101,7 @@ namespace ExchangeConnector28
                     //The certificate authority is invalid or incorrect error
                     System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidationCallBack);
 
-                    service.Credentials = new WebCredentials(myEmail.username.Trim(), myEmail.password.Trim());
+                    service.Credentials = new WebCredentials(myEmail.username?.Trim(), myEmail.password?.Trim());
 
                     //Path to exchange
                     service.Url = new Uri(myEmail.serviceEndpoint.Trim());
@@ -270,6 +270,7 @@ namespace ExchangeConnector28
                        }
                     }
                 }
+                reader.Close();
            }
 
             string authority = "https://login.microsoftonline.com/" + tenantId;
@@ -352,7 +353,7 @@ namespace ExchangeConnector28
                     //The certificate authority is invalid or incorrect error
                     System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidationCallBack);
 
-                    _es.Credentials = new WebCredentials(myMeeting.username.Trim(), myMeeting.password.Trim());
+                    _es.Credentials = new WebCredentials(myMeeting.username?.Trim(), myMeeting.password?.Trim());
 
                     //Path to exchange
                     _es.Url = new Uri(myMeeting.serviceEndpoint.Trim());
@@ -601,8 +602,9 @@ namespace ExchangeConnector28
                         if ((certificate.Subject == certificate.Issuer) &&
                            (status.Status == System.Security.Cryptography.X509Certificates.X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid.
-                            continue;
+                            // Self-signed certificates with an untrusted root are invalid: such a certificate is valid
+                            // only once it is installed as a trusted root, and then it shows no error.
+                            return false;
                         }
                         else
                         {
@@ -616,10 +618,9 @@ namespace ExchangeConnector28
                     }
                 }
 
-                // When processing reaches this line, the only errors in the certificate chain are 
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                return true;
+                // When processing reaches this line, the chain has errors that no status names,
+                // so the certificate is invalid.
+                return false;
             }
             else
             {
@@ -628,7 +629,7 @@ namespace ExchangeConnector28
             }
         }
 
-        private static bool RedirectionUrlValidationCallback(string redirectionUrl)
+        private static bool RedirectionUrlValidationCallback(string redirectionUrl, string emailAddress)
         {
             // The default for the validation callback is to reject the URL.
             bool result = false;
@@ -637,8 +638,12 @@ namespace ExchangeConnector28
 
             // Validate the contents of the redirection URL. In this simple validation
             // callback, the redirection URL is considered valid if it is using HTTPS
-            // to encrypt the authentication credentials. 
-            if (redirectionUri.Scheme == "https")
+            // to encrypt the authentication credentials, and its host is the domain of
+            // the e-mail address or one under it, which the credentials belong to.
+            string domain = emailAddress.Substring(emailAddress.IndexOf('@') + 1);
+            if (redirectionUri.Scheme == "https" &&
+                (redirectionUri.Host.Equals(domain, StringComparison.OrdinalIgnoreCase) ||
+                 redirectionUri.Host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase)))
             {
                 result = true;
             }

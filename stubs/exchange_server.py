@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 # A plain stand-in for the Exchange server: autodiscover and EWS CreateItem over HTTPS on 127.0.0.1, as
 # ../shared/ews-wire.md says, keeping each item as STORE/<mailbox>/<folder>/<id>.xml. Any Basic password is taken.
-# Usage: exchange_server.py STORE [PORT]   (PORT 443 by default; the self-signed certificate goes into STORE)
+# Usage: exchange_server.py STORE [PORT]   (PORT 443 by default; the self-signed certificate goes into STORE as cert.pem,
+# and a caller trusts it with `cert-sync --user STORE/cert.pem`)
 import base64
 import http.server
 import os
@@ -96,7 +97,8 @@ def main():
     store, port = sys.argv[1], int(sys.argv[2]) if len(sys.argv) > 2 else 443
     os.makedirs(store, exist_ok=True)
     cert, key = os.path.join(store, "cert.pem"), os.path.join(store, "key.pem")
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "365", "-subj", "/CN=localhost",
+    # A subject of its own each time: cert-sync files certificates by subject, and would drop this one for an earlier start's.
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "365", "-subj", f"/CN=localhost/OU={uuid.uuid4().hex}",
                     "-addext", "subjectAltName=DNS:localhost", "-keyout", key, "-out", cert], check=True, capture_output=True)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", port), Handler)
     server.store = store

@@ -35,19 +35,27 @@ namespace ExchangeConnector28.Tests
         }
     }
 
-    // Runs stubs/exchange_server.py on port 443 with a fresh mail store while the tests that use it run.
+    // Runs stubs/exchange_server.py on port 443 with a fresh mail store, its certificate trusted, while the tests that use it run.
     public sealed class ExchangeServer : IDisposable
     {
         private readonly string store = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly Process process;
 
-        public ExchangeServer()
+        public ExchangeServer() : this(443, true)
         {
-            var start = new ProcessStartInfo("python3", $"\"{Script()}\" \"{store}\" 443") { UseShellExecute = false, RedirectStandardOutput = true };
+        }
+
+        internal ExchangeServer(int port, bool trusted)
+        {
+            var start = new ProcessStartInfo("python3", $"\"{Script()}\" \"{store}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true };
             process = Process.Start(start);
             if (process.StandardOutput.ReadLine() == null) // its first line comes once it listens
             {
                 throw new InvalidOperationException("The Exchange stand-in did not start.");
+            }
+            if (trusted)
+            {
+                Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{Path.Combine(store, "cert.pem")}\"") { UseShellExecute = false }).WaitForExit();
             }
         }
 
@@ -193,6 +201,28 @@ namespace ExchangeConnector28.Tests
             Assert.NotEqual("OK", status);
             Assert.Equal(connector.SentStatus(), status);
             Assert.Empty(server.Items("alice@localhost", "calendar", "Bad month"));
+
+            using (var untrusted = new ExchangeServer(8443, false))
+            {
+                var email = Email("Untrusted", "bob@localhost");
+                email.serviceEndpoint = "https://localhost:8443/EWS/Exchange.asmx";
+                connector.SendEmail(ref email);
+                Assert.Contains("TrustFailure", connector.SentStatus());
+                Assert.Empty(untrusted.Items("bob@localhost", "inbox", "Untrusted"));
+            }
+        }
+
+        [Fact]
+        public void WithoutAUserNameTheDefaultCredentialsGoToTheServer()
+        {
+            var email = Email("Default credentials", "bob@localhost");
+            email.username = email.password = null;
+            connector.SendEmail(ref email);
+            Assert.Equal("The remote server returned an error: (401) Unauthorized.", connector.SentStatus()); // the stand-in takes Basic alone
+
+            var meeting = Meeting("Default credentials", 1);
+            meeting.username = meeting.password = null;
+            Assert.Equal("The remote server returned an error: (401) Unauthorized.", connector.CreateMeeting(ref meeting));
         }
 
         [Fact]
