@@ -32,7 +32,7 @@ namespace ExchangeConnector28
 
                 sException = "OK";
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidationCallBack);
-                ExchangeService _es = new ExchangeService(ExchangeVersion.Exchange2007_SP1);
+                ExchangeService service = new ExchangeService(ExchangeVersion.Exchange2007_SP1);
 
                 if (!string.IsNullOrEmpty(epusername))
                 {
@@ -45,14 +45,14 @@ namespace ExchangeConnector28
 
                 if (string.IsNullOrEmpty(epusername))
                 {
-                    _es.UseDefaultCredentials = true;
+                    service.UseDefaultCredentials = true;
                 }
                 else
                 {
-                    _es.Credentials = new WebCredentials(epusername, eppassword);
+                    service.Credentials = new WebCredentials(epusername, eppassword);
                 }
-                _es.AutodiscoverUrl(epusername, redirectionUrl => RedirectionUrlValidationCallback(redirectionUrl, epusername));
-                return _es.Url.ToString();
+                service.AutodiscoverUrl(epusername, redirectionUrl => RedirectionUrlValidationCallback(redirectionUrl, epusername));
+                return service.Url.ToString();
             }
             catch (Exception ex)
             {
@@ -325,7 +325,7 @@ namespace ExchangeConnector28
                 string userForCcLicense_check = "";
 
 
-                ExchangeService _es = new ExchangeService(ExchangeVersion.Exchange2007_SP1);
+                ExchangeService service = new ExchangeService(ExchangeVersion.Exchange2007_SP1);
 
                 if (
                     string.IsNullOrEmpty(myMeeting.serviceEndpoint) ||
@@ -337,13 +337,13 @@ namespace ExchangeConnector28
 
                     string sAccessToken = GetAccessToken();
 
-                    _es.Credentials = new OAuthCredentials(sAccessToken);
+                    service.Credentials = new OAuthCredentials(sAccessToken);
 
                     // Use impersonation to access mailboxes in the organization.
-                    _es.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, myMeeting.username.Trim());
+                    service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, myMeeting.username.Trim());
 
-                    _es.HttpHeaders.Add("X-AnchorMailbox", myMeeting.username.Trim());
-                    _es.Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+                    service.HttpHeaders.Add("X-AnchorMailbox", myMeeting.username.Trim());
+                    service.Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
 
                     userForCcLicense_check = myMeeting.username.Trim();
 
@@ -353,14 +353,14 @@ namespace ExchangeConnector28
                     //The certificate authority is invalid or incorrect error
                     System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidationCallBack);
 
-                    _es.Credentials = new WebCredentials(myMeeting.username?.Trim(), myMeeting.password?.Trim());
+                    service.Credentials = new WebCredentials(myMeeting.username?.Trim(), myMeeting.password?.Trim());
 
                     //Path to exchange
-                    _es.Url = new Uri(myMeeting.serviceEndpoint.Trim());
+                    service.Url = new Uri(myMeeting.serviceEndpoint.Trim());
 
                     if (string.IsNullOrEmpty(myMeeting.username))
                     {
-                        _es.UseDefaultCredentials = true;
+                        service.UseDefaultCredentials = true;
                         userForCcLicense_check = Environment.UserDomainName;
                     }
                     else
@@ -370,7 +370,7 @@ namespace ExchangeConnector28
                 }
 
 
-                Appointment newAppt = new Appointment(_es);
+                Appointment newAppt = new Appointment(service);
 
                 if (myMeeting.requiredAttendees != null)
                 {
