@@ -181,19 +181,13 @@ namespace ExchangeConnector28
                     }
                }
 
-                string sNameOfFile;
-                char cControl = Convert.ToChar("0");
-
                 if (myEmail.attachmentFiles != null)
                 {
                     foreach (var eachFile in myEmail.attachmentFiles)
                     {
                         email.Attachments.AddFileAttachment(eachFile);
-                        int fid;
-                        fid = email.Attachments.Count();
-                        sNameOfFile = fid.ToString();
-                        sNameOfFile = sNameOfFile.PadLeft(3, cControl);
-                        email.Attachments[fid - 1].ContentId = sNameOfFile;
+                        int fid = email.Attachments.Count();
+                        email.Attachments[fid - 1].ContentId = fid.ToString().PadLeft(3, '0');
                     }
                 }
 
@@ -406,19 +400,13 @@ namespace ExchangeConnector28
 
  
 
-                string sNameOfFile;
-                char cControl = Convert.ToChar("0");
-
                 if (myMeeting.attachmentFiles != null)
                 {
                     foreach (var eachFile in myMeeting.attachmentFiles)
                     {
                         newAppt.Attachments.AddFileAttachment(eachFile);
-                        int fid;
-                        fid = newAppt.Attachments.Count();
-                        sNameOfFile = fid.ToString();
-                        sNameOfFile = sNameOfFile.PadLeft(3, cControl);
-                        newAppt.Attachments[fid - 1].ContentId = sNameOfFile;
+                        int fid = newAppt.Attachments.Count();
+                        newAppt.Attachments[fid - 1].ContentId = fid.ToString().PadLeft(3, '0');
                     }
                 }
 
