@@ -231,7 +231,6 @@ namespace ExchangeConnector28
             sFile += @"\ExchangeConnector28.xml";
             sDebugInfo += @"Looking for OAuth settings in file: " + sFile + "<br>";
 
-            string value = "";
             string tenantId = "";
             string appId = "";
             string clientSecret = "";
@@ -286,10 +285,7 @@ namespace ExchangeConnector28
                 .WithRedirectUri(redirectUri)
                 .Build();
 
-            var builder = app.AcquireTokenForClient(Scopes);
-            value = builder.ExecuteAsync().Result.AccessToken;
-
-            return value;
+            return app.AcquireTokenForClient(Scopes).ExecuteAsync().Result.AccessToken;
 
         }
 
